@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using Pipefish.Core;
 using Pipefish.Diagnostics;
+using Pipefish.Messages;
 using Pipefish.Messages.Delivery;
 using Pipefish.Util;
 

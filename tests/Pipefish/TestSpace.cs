@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Threading;
+using Pipefish.Core;
+using Pipefish.Hosting;
+using Pipefish.Persistence.Filesystem;
+using Pipefish.Standard;
+using Pipefish.Transport.Filesystem;
+using Pipefish.WellKnown.Timing;
+
+namespace Pipefish.Tests
+{
+    /// <summary>
+    /// A running ActivitySpace over a DirectoryMessageStore and actor storage in a temporary
+    /// folder, optionally with a Clock.
+    /// </summary>
+    public sealed class TestSpace : IDisposable
+    {
+        public TestSpace(bool withClock = true, string folder = null)
+        {
+            this.Folder = folder ?? Path.Combine(Path.GetTempPath(), "pipefish-" + Guid.NewGuid().ToString("N"));
+            this.Store = new DirectoryMessageStore(Path.Combine(this.Folder, "queues"));
+            this.Storage = new DirectoryActorStorage(Path.Combine(this.Folder, "state"));
+            this.Space = new ActivitySpace("Test", this.Store);
+            if (withClock)
+                this.Attach("Clock", new Clock());
+        }
+
+        public string Folder { get; private set; }
+
+        public DirectoryMessageStore Store { get; private set; }
+
+        public DirectoryActorStorage Storage { get; private set; }
+
+        public ActivitySpace Space { get; private set; }
+
+        public ActorId Attach(string name, IActor actor)
+        {
+            if (actor is IPersistentActor persistent)
+                persistent.AttachStorage(this.Storage.GetStorageFor(name));
+            this.Space.Attach(name, actor, () => { });
+            return actor.Id;
+        }
+
+        public TestSpace Start()
+        {
+            this.Space.Start();
+            return this;
+        }
+
+        /// <summary>
+        /// Stops the space and its store but keeps the folder, as a process that ends would.
+        /// </summary>
+        public void Stop()
+        {
+            this.Space.Dispose();
+            this.Store.Dispose();
+        }
+
+        public void Dispose()
+        {
+            this.Stop();
+            try { Directory.Delete(this.Folder, true); } catch (IOException) { }
+        }
+
+        public static void WaitUntil(Func<bool> condition, int seconds = 15)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                    throw new TimeoutException("The condition was not met in time");
+                Thread.Sleep(20);
+            }
+        }
+    }
+}
