@@ -62,5 +62,17 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
             public string PackageId { get; set; }
             public string Version { get; set; }
         }
+
+        public ReleasedPackageVersionsIndex()
+        {
+            Map = releases => from release in releases
+                from package in release.SelectedPackages
+                select new Result
+                {
+                    ReleaseId = release.Id,
+                    PackageId = package.PackageId,
+                    Version = package.Version
+                };
+        }
     }
 }
