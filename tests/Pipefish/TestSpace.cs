@@ -16,15 +16,17 @@ namespace Pipefish.Tests
     /// </summary>
     public sealed class TestSpace : IDisposable
     {
-        public TestSpace(bool withClock = true, string folder = null)
+        public TestSpace(bool withClock = true, string folder = null, params IMessageInspector[] inspectors)
         {
             this.Folder = folder ?? Path.Combine(Path.GetTempPath(), "pipefish-" + Guid.NewGuid().ToString("N"));
             this.Store = new DirectoryMessageStore(Path.Combine(this.Folder, "queues"));
             this.Storage = new DirectoryActorStorage(Path.Combine(this.Folder, "state"));
-            this.Space = new ActivitySpace("Test", this.Store);
+            this.Space = new ActivitySpace("Test", this.Store, inspectors);
             if (withClock)
-                this.Attach("Clock", new Clock());
+                this.Attach("Clock", this.Clock = new Clock());
         }
+
+        public Clock Clock { get; private set; }
 
         public string Folder { get; private set; }
 
@@ -53,6 +55,7 @@ namespace Pipefish.Tests
         /// </summary>
         public void Stop()
         {
+            this.Clock?.Dispose();
             this.Space.Dispose();
             this.Store.Dispose();
         }

@@ -46,7 +46,9 @@ namespace Pipefish.Transport.Filesystem
 				// processing was interrupted previously
 				File.Move(dotRead, dotRead.Replace(".read", ""));
 			}
-			ReadQueueFiles();
+			// Messages stored while the backlog is read, such as replies to it, find this
+			// subscription not yet registered and wait on disc, so they are read in another pass.
+			while (ReadQueueFiles()) { }
 			// When the subscription is already full after the backlog is read, the subscription
 			// starts in buffering mode.
 			isBuffering = !subscription.CanAccept;
