@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using Pipefish.Core;
-using Pipefish.Hosting;
 using Pipefish.Messages.Delivery;
 using Pipefish.Messages.Timing;
 using Pipefish.WellKnown.Timing;
@@ -47,36 +46,21 @@ namespace Pipefish.Tests
             }
         }
 
-        class ReceivedInspector : IMessageInspector
-        {
-            public readonly ConcurrentQueue<Tuple<IActor, Message, Exception>> Received = new ConcurrentQueue<Tuple<IActor, Message, Exception>>();
-            public void OnReceiving(IActor actor, Message message) { }
-            public void OnReceived(IActor actor, Message message, Exception exceptionIfThrown) { this.Received.Enqueue(Tuple.Create(actor, message, exceptionIfThrown)); }
-            public void OnSending(IActor actor, Message message) { }
-            public void OnSent(IActor actor, Message message) { }
-            public void OnSendRevoked(IActor actor, Message message) { }
-        }
-
-        static void Tell(TestSpace test, ActorId to, IMessage body)
-        {
-            test.Space.Send(new Message(test.Space.WellKnownActorId("Anonymous"), to, body));
-        }
-
         [Fact]
         public void TimeoutsComeBackWithTheirReminderAndAreClearedPerSender()
         {
-            var inspector = new ReceivedInspector();
+            var inspector = new RecordingInspector();
             using var test = new TestSpace(inspectors: inspector).Start();
             Sleeper first = new Sleeper(), second = new Sleeper();
             var firstId = test.Attach("First", first);
             var secondId = test.Attach("Second", second);
             var goneId = test.Attach("Gone", new Sleeper());
 
-            Tell(test, firstId, new Arm("wake"));
-            Tell(test, secondId, new Arm("wake"));
-            Tell(test, firstId, new Disarm("wake"));
-            Tell(test, firstId, new Arm("other"));
-            Tell(test, goneId, new Arm("wake", thenLeave: true));
+            test.Tell(firstId, new Arm("wake"));
+            test.Tell(secondId, new Arm("wake"));
+            test.Tell(firstId, new Disarm("wake"));
+            test.Tell(firstId, new Arm("other"));
+            test.Tell(goneId, new Arm("wake", thenLeave: true));
 
             TestSpace.WaitUntil(() => first.Woken.Count == 1 && second.Woken.Count == 1);
             Assert.Equal(new object[] { "other" }, first.Woken);
@@ -93,7 +77,7 @@ namespace Pipefish.Tests
         {
             var before = new TestSpace().Start();
             var sleeperId = before.Attach("Sleeper", new Sleeper());
-            Tell(before, sleeperId, new Arm("wake"));
+            before.Tell(sleeperId, new Arm("wake"));
             TestSpace.WaitUntil(() => before.Storage.GetStorageFor("Clock").TryLoad() is { } state
                 && ((Clock.PendingTimeoutList)state["Actor.Data"]).PendingTimeouts.Count == 1);
             before.Stop();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
 using Pipefish.Core;
@@ -44,6 +45,14 @@ namespace Pipefish.Tests
             return actor.Id;
         }
 
+        /// <summary>
+        /// Sends a body from outside any actor.
+        /// </summary>
+        public void Tell(ActorId to, IMessage body, string from = "Anonymous")
+        {
+            this.Space.Send(new Message(this.Space.WellKnownActorId(from), to, body));
+        }
+
         public TestSpace Start()
         {
             this.Space.Start();
@@ -76,5 +85,19 @@ namespace Pipefish.Tests
                 Thread.Sleep(20);
             }
         }
+    }
+
+    /// <summary>
+    /// Records what the actors of a space receive and send.
+    /// </summary>
+    public class RecordingInspector : IMessageInspector
+    {
+        public readonly ConcurrentQueue<Tuple<IActor, Message, Exception>> Received = new ConcurrentQueue<Tuple<IActor, Message, Exception>>();
+        public readonly ConcurrentQueue<Message> Sent = new ConcurrentQueue<Message>();
+        public void OnReceiving(IActor actor, Message message) { }
+        public void OnReceived(IActor actor, Message message, Exception exceptionIfThrown) { this.Received.Enqueue(Tuple.Create(actor, message, exceptionIfThrown)); }
+        public void OnSending(IActor actor, Message message) { }
+        public void OnSent(IActor actor, Message message) { this.Sent.Enqueue(message); }
+        public void OnSendRevoked(IActor actor, Message message) { }
     }
 }
