@@ -130,7 +130,8 @@ namespace Pipefish.Async
                                                    () => SafeWrite(inProcState, e, errorOutputWritten)
                                                );
                                            },
-                                           out processId);
+                                           out processId,
+                                           out process);
             // Lines are only read once waitForExit runs on the exit thread. The queue buffers
             // anything added before this anyway.
             actionQueue.Start();
@@ -204,7 +205,7 @@ namespace Pipefish.Async
         /// Starts the process now but leaves reading and waiting to the returned function, which
         /// returns the exit code. The caller runs that function on its own thread.
         /// </summary>
-        private static Func<int> BeginExecute(CaptiveProcessStartInfo startInfo, Action<string> output, Action<string> error, out int processId)
+        private static Func<int> BeginExecute(CaptiveProcessStartInfo startInfo, Action<string> output, Action<string> error, out int processId, out Process startedProcess)
         {
             try
             {
@@ -245,6 +246,7 @@ namespace Pipefish.Async
 
                 process.Start();
                 processId = process.Id;
+                startedProcess = process;
 
                 // Asynchronous reads start only when this function runs, so no callbacks fire
                 // before then.
@@ -383,7 +385,7 @@ namespace Pipefish.Async
             {
                 try
                 {
-                    exitHandler.Join(wait ?? TimeoutEx.InfiniteTimeSpan);
+                    return exitHandler.Join(wait ?? TimeoutEx.InfiniteTimeSpan);
                 }
                 catch (ThreadStateException)
                 {   // Join dies because the thread is stopping
