@@ -18,8 +18,8 @@ namespace Pipefish.Transport
 	public class ClientBuffer : IMessageStoreSubscription
 	{
 		/// <summary>
-		/// CanAccept uses &lt;=, so the buffer accepts until it holds 101 messages. It is a soft
-		/// limit, because Accept itself never checks it.
+		/// CanAccept is false once the buffer holds this many messages. It is a soft limit,
+		/// because Accept itself never checks it.
 		/// </summary>
 		private const int MaximumQueueSize = 100;
 		private readonly IMessageStore messageStore;
@@ -53,7 +53,7 @@ namespace Pipefish.Transport
 			get { return expiredSinceLastSuccessfulConnection; }
 		}
 
-		public bool CanAccept { get { return BufferedMessageCount <= MaximumQueueSize; } }
+		public bool CanAccept { get { return BufferedMessageCount < MaximumQueueSize; } }
 
 		public void Accept(Message message)
 		{
@@ -119,17 +119,16 @@ namespace Pipefish.Transport
 				// empty list at once.
 				if (maximumWait.HasValue && inputBuffer.TryTake(out bufferedMessage, maximumWait.Value))
 				{
-					// The message is marked dispatched before the expiry check, so the expiry
-					// branch's own TryMarkDispatched fails and expired messages are still added to
-					// the batch.
-					if (bufferedMessage.TryMarkDispatched() && !DropIfExpired(bufferedMessage, now))
+					// The expiry check comes first, so an expired message is claimed, dropped and
+					// reported by it rather than dispatched.
+					if (!DropIfExpired(bufferedMessage, now) && bufferedMessage.TryMarkDispatched())
 					{
 						batch.Add(bufferedMessage.Message);
 					}
 				}
 				while (batch.Count < maximum && inputBuffer.TryTake(out bufferedMessage))
 				{
-					if (bufferedMessage.TryMarkDispatched() && !DropIfExpired(bufferedMessage, now))
+					if (!DropIfExpired(bufferedMessage, now) && bufferedMessage.TryMarkDispatched())
 					{
 						batch.Add(bufferedMessage.Message);
 					}

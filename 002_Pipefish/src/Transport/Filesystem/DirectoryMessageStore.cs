@@ -175,7 +175,7 @@ namespace Pipefish.Transport.Filesystem
 
                     bool anythingDelivered = false;
                     foreach (var subscriber in currentSubscribers)
-                        anythingDelivered = anythingDelivered || subscriber.OnInterval();
+                        anythingDelivered |= subscriber.OnInterval();
 
                     if (!anythingDelivered)
                         Thread.Sleep(TimeSpan.FromSeconds(5));
