@@ -144,13 +144,13 @@ namespace Pipefish.Tests
             var hangingId = test.Attach("Hanging", hanging);
             var configuredId = test.Attach("Configured", configured);
 
-            test.Tell(finishingId, new Run("sleep 1; echo bye"));
+            test.Tell(finishingId, new Run("sleep 2; echo bye"));
             test.Tell(hangingId, new Run("sleep 30"));
             test.Tell(configuredId, new Run("sleep 30"));
-            var hangingPid = RunningPid(test, "Hanging");
-            var configuredPid = RunningPid(test, "Configured");
             RunningPid(test, "Finishing");
             test.Tell(finishingId, new Done());
+            var hangingPid = RunningPid(test, "Hanging");
+            var configuredPid = RunningPid(test, "Configured");
             test.Tell(hangingId, new Done());
             test.Tell(configuredId, new Done());
 

@@ -9,12 +9,6 @@ namespace Pipefish.Tests
 {
     public class StoredMessageTests
     {
-        public class Note : IMessage
-        {
-            public Note(string text) { this.Text = text; }
-            public string Text { get; private set; }
-        }
-
         class Reader : Actor, IReceive<Note>, IReceive<DeliveryFailureEvent>
         {
             public readonly ConcurrentQueue<string> Read = new ConcurrentQueue<string>();

@@ -88,6 +88,15 @@ namespace Pipefish.Tests
     }
 
     /// <summary>
+    /// A body carrying a line of text.
+    /// </summary>
+    public class Note : IMessage
+    {
+        public Note(string text) { this.Text = text; }
+        public string Text { get; private set; }
+    }
+
+    /// <summary>
     /// Records what the actors of a space receive and send.
     /// </summary>
     public class RecordingInspector : IMessageInspector

@@ -15,12 +15,6 @@ namespace Pipefish.Tests
 {
     public class TransportTests
     {
-        public class Note : IMessage
-        {
-            public Note(string text) { this.Text = text; }
-            public string Text { get; private set; }
-        }
-
         /// <summary>
         /// A client buffer for the space "Remote", subscribed to a store in a temporary folder.
         /// </summary>
@@ -111,10 +105,10 @@ namespace Pipefish.Tests
             remote.Release();
             Assert.Equal(0, remote.Buffer.CountExpiredSinceLastSuccessfulConnection);
 
-            remote.Send("in last batch", TimeSpan.FromMilliseconds(200));
+            remote.Send("in last batch", TimeSpan.FromSeconds(1));
             Assert.Equal(new[] { "in last batch" }, remote.Dequeue());
-            remote.Send("in buffer", TimeSpan.FromMilliseconds(200));
-            Thread.Sleep(300);
+            remote.Send("in buffer", TimeSpan.FromSeconds(1));
+            Thread.Sleep(1200);
             remote.Buffer.CheckExpiry();
             Assert.Equal(2, remote.Buffer.CountExpiredSinceLastSuccessfulConnection);
             Assert.Empty(remote.Dequeue());

@@ -26,23 +26,24 @@ namespace Pipefish.Core
         [JsonIgnore]
         public string Name
         {
-            get { return this.value == null ? null : this.value.Split('@')[0]; }
+            get { return this.SeparatorIndex < 0 ? this.value : this.value.Substring(0, this.SeparatorIndex); }
         }
 
         [JsonIgnore]
         public string Space
         {
-            get
-            {
-                var at = this.value == null ? -1 : this.value.LastIndexOf('@');
-                return at < 0 ? null : this.value.Substring(at + 1);
-            }
+            get { return this.SeparatorIndex < 0 ? null : this.value.Substring(this.SeparatorIndex + 1); }
         }
 
         [JsonIgnore]
         public bool HasValue
         {
             get { return !string.IsNullOrEmpty(this.value); }
+        }
+
+        private int SeparatorIndex
+        {
+            get { return this.value == null ? -1 : this.value.LastIndexOf('@'); }
         }
 
         public bool Equals(ActorId other)

@@ -32,7 +32,6 @@ namespace Pipefish.Hosting
 
         private readonly AutoResetEvent messageArrived = new AutoResetEvent(false);
         private volatile bool disposed;
-        private bool started;
 
         public ActivitySpace(string name, IMessageStore messageStore, params IMessageInspector[] inspectors)
         {
@@ -59,13 +58,6 @@ namespace Pipefish.Hosting
         /// </summary>
         public void Start()
         {
-            lock (this.sync)
-            {
-                if (this.started)
-                    throw new InvalidOperationException("The activity space has already been started");
-                this.started = true;
-            }
-
             this.messageStore.Subscribe(this);
         }
 
