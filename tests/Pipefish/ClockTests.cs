@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using Pipefish.Core;
 using Pipefish.Messages.Delivery;
@@ -72,6 +73,10 @@ namespace Pipefish.Tests
             Assert.Null(failure.Item3);
         }
 
+        /// <summary>
+        /// Disposing the first space shuts its Clock down, so the timeout fires once, in the second
+        /// space, and nothing is left waiting on disc.
+        /// </summary>
         [Fact]
         public void ATimeoutSetBeforeARestartFiresAfterIt()
         {
@@ -80,7 +85,9 @@ namespace Pipefish.Tests
             before.Tell(sleeperId, new Arm("wake"));
             TestSpace.WaitUntil(() => before.Storage.GetStorageFor("Clock").TryLoad() is { } state
                 && ((Clock.PendingTimeoutList)state["Actor.Data"]).PendingTimeouts.Count == 1);
-            before.Stop();
+            // The store is disposed last, as disposing it waits for its next read of the queues.
+            using var beforeStore = before.Store;
+            before.Space.Dispose();
 
             using var after = new TestSpace(folder: before.Folder);
             var sleeper = new Sleeper();
@@ -88,6 +95,7 @@ namespace Pipefish.Tests
             after.Start();
             TestSpace.WaitUntil(() => sleeper.Woken.Count == 1);
             Assert.Equal(new object[] { "wake" }, sleeper.Woken);
+            Assert.Empty(Directory.GetFiles(Path.Combine(after.Folder, "queues"), "*", SearchOption.AllDirectories));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
+using System.Threading.Tasks;
 using Pipefish.Core;
 using Pipefish.Messages.Delivery;
 using Xunit;
@@ -61,8 +62,11 @@ namespace Pipefish.Tests
             before.Space.Send(NoteMessage("taken"));
             before.Space.Send(NoteMessage("waiting"));
             TestSpace.WaitUntil(() => blocked.Read.Count == 1);
-            before.Stop();
+            // Stopping waits for the message in progress; it ends once nothing is scheduled.
+            var stopping = Task.Run(before.Stop);
+            Thread.Sleep(200);
             blocked.Gate.Set();
+            stopping.Wait();
 
             using var after = new TestSpace(folder: before.Folder);
             var reader = new Reader();

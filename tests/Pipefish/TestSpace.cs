@@ -24,10 +24,11 @@ namespace Pipefish.Tests
             this.Storage = new DirectoryActorStorage(Path.Combine(this.Folder, "state"));
             this.Space = new ActivitySpace("Test", this.Store, inspectors);
             if (withClock)
-                this.Attach("Clock", this.Clock = new Clock());
+            {
+                var clock = new Clock();
+                this.Attach("Clock", clock, clock.Dispose);
+            }
         }
-
-        public Clock Clock { get; private set; }
 
         public string Folder { get; private set; }
 
@@ -37,11 +38,11 @@ namespace Pipefish.Tests
 
         public ActivitySpace Space { get; private set; }
 
-        public ActorId Attach(string name, IActor actor)
+        public ActorId Attach(string name, IActor actor, Action shutDownAction = null)
         {
             if (actor is IPersistentActor persistent)
                 persistent.AttachStorage(this.Storage.GetStorageFor(name));
-            this.Space.Attach(name, actor, () => { });
+            this.Space.Attach(name, actor, shutDownAction);
             return actor.Id;
         }
 
@@ -64,7 +65,6 @@ namespace Pipefish.Tests
         /// </summary>
         public void Stop()
         {
-            this.Clock?.Dispose();
             this.Space.Dispose();
             this.Store.Dispose();
         }

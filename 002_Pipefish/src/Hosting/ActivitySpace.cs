@@ -235,11 +235,17 @@ namespace Pipefish.Hosting
             this.Send(message.Reply(new DeliveryFailureEvent(message, error)));
         }
 
+        /// <summary>
+        /// Stops delivery, then shuts down each actor still attached once its message in progress
+        /// has been handled. The actors are not detached, so their saved state is kept.
+        /// </summary>
         public void Dispose()
         {
             this.disposed = true;
             this.messageArrived.Set();
             this.messageStore.Unsubscribe(this.Name);
+            foreach (var block in this.Blocks())
+                block.ShutDown();
         }
 
         /// <summary>
