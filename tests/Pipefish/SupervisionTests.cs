@@ -70,6 +70,7 @@ namespace Pipefish.Tests
                     case "answer": this.Supervised.Succeed(new Answer("done")); break;
                     case "throw": throw new InvalidOperationException("boom");
                     case "block": this.Gate.Wait(); break;
+                    case "gate": this.Gate.Wait(); this.Supervised.Succeed(); break;
                     case "update": this.Supervised.UpdateProcessTimeout(TimeSpan.FromSeconds(1)); break;
                     case "notify":
                         this.Supervised.Notify(new Answer("half"));
@@ -213,6 +214,27 @@ namespace Pipefish.Tests
             Assert.Equal((CompletionStatus.Failed, "One or more items in the current operation failed."), (strictResult.Status, strictResult.Error.Message));
             var directResult = boss.Single<CompletionEvent>(direct);
             Assert.Equal((CompletionStatus.Failed, "boom"), (directResult.Status, directResult.Error.Message));
+        }
+
+        [Fact]
+        public void AFailedOperationSendsItsResultOnceWhenItsLastItemCompletesLater()
+        {
+            var inspector = new RecordingInspector();
+            using var test = new TestSpace(inspectors: inspector).Start();
+            test.Attach("Boss", new Boss());
+            var gated = new Worker("gate");
+            var gatedId = test.Attach("Gated", gated);
+            var thrower = test.Attach("Thrower", new Worker("throw"));
+            var strict = test.Attach("Strict", new Manager());
+            Func<ActorId, bool> completionHandled = from => inspector.Received.Any(r => r.Item2.To == strict && r.Item2.From == from && r.Item2.Body is CompletionEvent);
+
+            test.Tell(strict, new Go(thrower, gatedId), from: "Boss");
+            TestSpace.WaitUntil(() => completionHandled(thrower));
+            gated.Gate.Set();
+            TestSpace.WaitUntil(() => completionHandled(gatedId));
+
+            var result = Assert.Single(inspector.Sent, m => m.From == strict && m.Body is CompletionEvent);
+            Assert.Equal(CompletionStatus.Failed, ((CompletionEvent)result.Body).Status);
         }
 
         [Fact]

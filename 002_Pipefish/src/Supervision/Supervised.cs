@@ -250,9 +250,10 @@ public class Supervised : PersistentAspect<SupervisionState>, ISupervised
     {
         var initiatingMessageId = message.TryGetInReplyTo();
 
-        // Second half of the implicit completion started in OnReceiving; only a supervisee still
-        // Completed triggers the check, since a failure may have changed its status.
-        if(initiatingMessageId.HasValue && AspectData.Supervisees.ContainsKey(initiatingMessageId.Value))
+        // Second half of the implicit completion started in OnReceiving for a direct reply; a
+        // CompletionEvent was fully handled there. Only a supervisee still Completed triggers the
+        // check, since a failure may have changed its status.
+        if(message.Body is not CompletionEvent && initiatingMessageId.HasValue && AspectData.Supervisees.ContainsKey(initiatingMessageId.Value))
         {
             // A supervisee has replied directly instead of sending a completion event
             PostSuperviseeImplicitlyCompleted(initiatingMessageId.Value);
