@@ -41,7 +41,7 @@ namespace Octopus.Platform.Documents.Persistence.Indexes
                 select new ReleaseWithDeploymentSummary
                 {
                     ReleaseId = g.First().ReleaseId,
-                    Version = g.First(r => r.Version != null).Version,
+                    Version = g.Select(r => r.Version).FirstOrDefault(v => v != null),
                     Assembled = g.Max(r => r.Assembled),
                     DeployedTo = g.SelectMany(d => d.DeployedTo).ToArray(),
                     Deployments = g.SelectMany(d => d.Deployments).ToArray(),

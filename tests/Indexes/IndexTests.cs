@@ -44,6 +44,10 @@ namespace Pipefish.Tests.Indexes
             Assert.Equal(("releases-2", "1.1.0", Assembled.AddDays(1), false), (undeployed.ReleaseId, undeployed.Version, undeployed.Assembled, undeployed.HasDeployments));
             Assert.Empty(undeployed.DeployedTo);
             Assert.Empty(undeployed.Deployments);
+
+            // A deployment whose release is not among the documents still reduces, to a row with no version.
+            var orphan = new ReleaseDeploymentsIndex().Run(new object[] { new Deployment { Id = "deployments-3", ProjectId = "projects-1", ReleaseId = "releases-3", EnvironmentId = "Test" } }).Single();
+            Assert.Equal(("releases-3", (string)null, true), (orphan.ReleaseId, orphan.Version, orphan.HasDeployments));
         }
 
         [Fact]

@@ -33,6 +33,8 @@ namespace Pipefish.Tests
             {
                 if (question.Text == "fail")
                     throw new InvalidOperationException("boom");
+                if (question.Text == "silent")
+                    return;
                 this.Space.Send(question.GetMessage().Reply(new Answer("echo " + question.Text)));
             }
         }
@@ -78,6 +80,7 @@ namespace Pipefish.Tests
 
             var ex = await Assert.ThrowsAsync<PipefishException>(() => test.Space.RequestAsync<Answer>(echo, new Question("fail"), TimeSpan.FromSeconds(20)));
             Assert.Equal("The message could not be handled: boom", ex.Message);
+            await Assert.ThrowsAsync<TimeoutException>(() => test.Space.RequestAsync<Answer>(echo, new Question("silent"), TimeSpan.FromSeconds(1)));
             TestSpace.WaitUntil(() => test.Space.DescribeActors().Count == 2);
         }
     }

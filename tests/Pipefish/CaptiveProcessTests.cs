@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading.Tasks;
 using Pipefish.Async;
 using Pipefish.Core;
 using Xunit;
@@ -131,7 +132,12 @@ namespace Pipefish.Tests
             test.Tell(id, new Wait(5000));
 
             TestSpace.WaitUntil(() => runner.Log.Contains("exit state 5"));
-            Assert.Equal(new[] { "refused", "waited False", "running False", "waited True", "exit state 5" }, runner.Log);
+            // Terminate after the process has exited, before its completion is handled.
+            test.Tell(id, new Run("sleep 1"));
+            test.Tell(id, new Wait(5000));
+            test.Tell(id, new Kill());
+            TestSpace.WaitUntil(() => runner.Log.Count == 7);
+            Assert.Equal(new[] { "refused", "waited False", "running False", "waited True", "exit state 5", "waited True", "running False" }, runner.Log);
             TestSpace.WaitUntil(() => !IsAlive(pid));
         }
 
@@ -183,6 +189,47 @@ namespace Pipefish.Tests
             TestSpace.WaitUntil(() => !IsAlive(killedPid));
             Assert.True(IsAlive(recoveredPid));
             Process.GetProcessById(recoveredPid).Kill();
+        }
+
+        [Fact]
+        public void AfterARestartAProcessThatHasExitedIsSeenToHaveExitedAndTerminateLeavesItIdle()
+        {
+            var before = new TestSpace().Start();
+            before.Tell(before.Attach("Waited", new Runner()), new Run("exec sleep 30"));
+            before.Tell(before.Attach("Killed", new Runner()), new Run("exec sleep 30"));
+            var pids = new[] { RunningPid(before, "Waited"), RunningPid(before, "Killed") };
+            before.Stop();
+
+            // These are stored before the processes exit, so they come before the exits that the
+            // stopped host still stores.
+            using var after = new TestSpace(folder: before.Folder);
+            after.Tell(after.Space.WellKnownActorId("Waited"), new Wait(1000));
+            after.Tell(after.Space.WellKnownActorId("Killed"), new Kill());
+            foreach (var pid in pids)
+                Process.GetProcessById(pid).Kill();
+            TestSpace.WaitUntil(() => !pids.Any(IsAlive));
+            Runner waited = new Runner(), killed = new Runner();
+            after.Attach("Waited", waited);
+            after.Attach("Killed", killed);
+            after.Start();
+
+            TestSpace.WaitUntil(() => waited.Log.Any() && killed.Log.Any());
+            Assert.Equal("waited True", waited.Log.First());
+            Assert.Equal("running False", killed.Log.First());
+        }
+
+        [Fact]
+        public async Task AnActionThatThrowsDoesNotStopTheActionsQueuedAfterIt()
+        {
+            var ran = new ConcurrentQueue<string>();
+            var queue = new ActionQueue();
+            queue.Enqueue(() => throw new ArgumentException("boom"));
+            queue.Enqueue(() => ran.Enqueue("after"));
+            queue.Start();
+
+            var disposing = Task.Run(queue.Dispose);
+            Assert.Same(disposing, await Task.WhenAny(disposing, Task.Delay(TimeSpan.FromSeconds(15))));
+            Assert.Equal(new[] { "after" }, ran);
         }
     }
 }

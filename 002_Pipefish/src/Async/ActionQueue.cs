@@ -43,6 +43,10 @@ namespace Pipefish.Async
                                 // if the collection is marked as complete, or it becomes marked as complete while
                                 // we're waiting.
                             }
+                            catch (Exception ex)
+                            {   // A failed action is logged, and the actions after it still run
+                                Log.Error(ex, ex.Message);
+                            }
                         }
 
                         // Set only after the loop has drained the queue, so Dispose returns only

@@ -169,8 +169,7 @@ namespace Pipefish.Async
         }
 
         /// <summary>
-        /// Handler exceptions are swallowed. Any exception other than InvalidOperationException
-        /// would end the ActionQueue loop.
+        /// Handler exceptions are swallowed.
         /// </summary>
         private static void SafeWrite(TInProcState inProcState, string line, Action<TInProcState, string> handler)
         {
@@ -343,8 +342,14 @@ namespace Pipefish.Async
             if (IsRunning)
             {
                 var process = FindProcess();
-                if (process != null)
-                    process.Kill();
+                try
+                {
+                    if (process != null)
+                        process.Kill();
+                }
+                catch (InvalidOperationException)
+                {   // The exit thread has already disposed of the exited process
+                }
 
                 if (exitHandler != null)
                 {
@@ -368,9 +373,19 @@ namespace Pipefish.Async
             }
         }
 
+        /// <summary>
+        /// Returns null when no process with the persisted id is running any more.
+        /// </summary>
         private Process FindProcess()
         {
-            return process ?? Process.GetProcessById(AspectData.ProcessId.Value);
+            try
+            {
+                return process ?? Process.GetProcessById(AspectData.ProcessId.Value);
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
         }
 
         /// <summary>
@@ -418,6 +433,12 @@ namespace Pipefish.Async
                     ResetToIdle();
                     return true;
                 }
+            }
+            else
+            {
+                // The process has already exited.
+                ResetToIdle();
+                return true;
             }
 
             return false;

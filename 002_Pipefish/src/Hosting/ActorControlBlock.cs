@@ -213,7 +213,7 @@ namespace Pipefish.Hosting
                 lock (sync)
                     this.pendingRequests.Remove(originatingMessageId);
                 if (t.IsFaulted)
-                    throw new AggregateException(t.Exception);
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(t.Exception.InnerException).Throw();
                 return t.Result;
             });
         }

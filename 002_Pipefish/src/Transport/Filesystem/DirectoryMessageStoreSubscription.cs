@@ -44,7 +44,7 @@ namespace Pipefish.Transport.Filesystem
 			{
 				Log.Debug("File '" + dotRead + "' already read, moving back to be processed again");
 				// processing was interrupted previously
-				File.Move(dotRead, dotRead.Replace(".read", ""));
+				File.Move(dotRead, Path.ChangeExtension(dotRead, null));
 			}
 			// Messages stored while the backlog is read, such as replies to it, find this
 			// subscription not yet registered and wait on disc, so they are read in another pass.

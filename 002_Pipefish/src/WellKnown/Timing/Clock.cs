@@ -132,7 +132,7 @@ namespace Pipefish.WellKnown.Timing
         {
             this.isDisposed = true;
 
-            var manualResetEvent = new ManualResetEvent(false);
+            using var manualResetEvent = new ManualResetEvent(false);
             if (this.timer.Dispose(manualResetEvent))
                 manualResetEvent.WaitOne();
         }
