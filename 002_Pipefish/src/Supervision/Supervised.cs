@@ -108,8 +108,7 @@ public class Supervised : PersistentAspect<SupervisionState>, ISupervised
         // reported as handled, so inner aspects never see it.
         Func<Message, Intervention> IfTerminating = (m) =>
         {
-            var logMessage = $"Dropping {message.MessageType} (id: {message.Id:N})  because {this.Actor} is terminating";
-            Log.Debug(logMessage);
+            Log.Debug($"Dropping {message.MessageType} (id: {message.Id:N})  because {this.Actor} is terminating");
             return Intervention.Handled;
         };
 
@@ -200,8 +199,7 @@ public class Supervised : PersistentAspect<SupervisionState>, ISupervised
                 return Intervention.Handled;
             }
 
-            var failedMessage = deliveryFailure.FailedMessage.Body as CancelCommand;
-            if(failedMessage is not null)
+            if(deliveryFailure.FailedMessage.Body is CancelCommand)
             {
                 // SingleOrDefault throws if two supervisees share the same actor id.
                 var supervisee = AspectData.Supervisees.Values
@@ -452,8 +450,6 @@ public class Supervised : PersistentAspect<SupervisionState>, ISupervised
     {
         Log.DebugFormat("Cancellation of supervised actor {0} requested", this.Actor);
 
-        Message message;
-
         // A set CancellationTimeout makes repeat requests no-ops; the first deadline stays in
         // force.
         if(this.AspectData.CancellationTimeout.HasValue)
@@ -491,7 +487,7 @@ public class Supervised : PersistentAspect<SupervisionState>, ISupervised
                 // Supervisee is attached to an actor
                 Send(supervisee.Value.ActorId, new CancelCommand(AspectData.CancellationTimeout.Value), CancelTtl);
             }
-            else if(Space.TryRevoke(supervisee.Value.InitiatingMessageId, out message))
+            else if(Space.TryRevoke(supervisee.Value.InitiatingMessageId, out _))
             {
                 // Supervisee isn't attached to an actor yet, so it's still pending. Cancel it.
                 this.SuperviseeCompleted(supervisee.Key, new CompletionEvent(CompletionStatus.Cancelled, null));
@@ -548,11 +544,11 @@ public class Supervised : PersistentAspect<SupervisionState>, ISupervised
         {
             // A fixed expiry, e.g. completing at 12:00 UTC gives an expiry 30 days later at 12:00
             // UTC.
-            var ttl = DateTime.UtcNow + ReplyTtl;
+            var expiresAt = DateTime.UtcNow + ReplyTtl;
 
             // Send result to supervisor
             var reply = new Message(this.Actor.Id, AspectData.Supervisor, result, null);
-            reply.SetExpiresAt(ttl);
+            reply.SetExpiresAt(expiresAt);
             reply.Headers.Add("In-Reply-To", AspectData.InitiatingMessageId.ToString());
             Space.Send(reply);
         }
