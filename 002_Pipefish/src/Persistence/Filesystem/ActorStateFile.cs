@@ -78,8 +78,7 @@ namespace Pipefish.Persistence.Filesystem
             // error.
             if (!File.Exists(path))
                 return null;
-            var state = Deserialize();
-            return state.Data;
+            return Deserialize().Data;
         }
 
         private ActorState Deserialize()
@@ -88,8 +87,7 @@ namespace Pipefish.Persistence.Filesystem
             using (var store = sst.CreateReadStream(fs))
             using (var sr = new StreamReader(store))
             {
-                var actor = Json.Deserialize<ActorState>(sr);
-                return actor;
+                return Json.Deserialize<ActorState>(sr);
             }
         }
 
@@ -105,8 +103,8 @@ namespace Pipefish.Persistence.Filesystem
             // The full state is written to a side file first, so a crash mid-write leaves the
             // previous state file intact.
             using (var ws = File.Create(wrpath))
-            using (var gzs = sst.CreateWriteStream(ws))
-            using (var sw = new StreamWriter(gzs))
+            using (var transformed = sst.CreateWriteStream(ws))
+            using (var sw = new StreamWriter(transformed))
             {
                 var actor = new ActorState() { ActorName = ActorName, Data = state, InitiatingMessageType = InitiatingMessageType };
                 Json.Serialize(sw, actor);

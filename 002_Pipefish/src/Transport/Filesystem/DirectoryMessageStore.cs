@@ -36,7 +36,7 @@ namespace Pipefish.Transport.Filesystem
                 throw new ArgumentNullException("path");
 
             this.path = path;
-            this.storageStreamTransform = storageStreamTransform ?? new IdentityStorageStreamTransform();;
+            this.storageStreamTransform = storageStreamTransform ?? new IdentityStorageStreamTransform();
 
             var thread = new Thread(this.ReadQueueFiles);
 
@@ -52,20 +52,18 @@ namespace Pipefish.Transport.Filesystem
 
             string queueDirectory = this.GetQueueDirectory(subscription.Name);
 
-            DirectoryMessageStoreSubscription directoryMessageStoreSubscription;
             lock (this.sync)
             {
                 if (this.subscribers.ContainsKey(subscription.Name))
                     throw new ArgumentException("Space already subscribed to");
 
-                directoryMessageStoreSubscription =
+                this.subscribers.Add(
+                    subscription.Name,
                     new DirectoryMessageStoreSubscription(
                         subscription,
                         queueDirectory,
                         this.storageStreamTransform,
-                        this);
-
-                this.subscribers.Add(subscription.Name, directoryMessageStoreSubscription);
+                        this));
             }
         }
 

@@ -154,9 +154,9 @@ namespace Pipefish.Transport.Filesystem
 					// construction.
 					File.Move(dotReadFile, dotReadFile + ".unreadable");
 				}
-				catch (Exception ex2)
+				catch (Exception moveException)
 				{
-					Log.ErrorFormat(ex2, "Unable to discard {0}", dotReadFile);
+					Log.ErrorFormat(moveException, "Unable to discard {0}", dotReadFile);
 				}
 				message = null;
 				return false;
