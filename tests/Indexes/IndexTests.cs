@@ -4,7 +4,7 @@ using Octopus.Platform.Documents.Model.Projects;
 using Octopus.Platform.Documents.Persistence.Indexes;
 using Xunit;
 
-namespace Pipefish.Tests.Indexes
+namespace Octopus.Platform.Documents.Persistence.Tests
 {
     public class IndexTests
     {

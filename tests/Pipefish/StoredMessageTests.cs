@@ -54,7 +54,7 @@ namespace Pipefish.Tests
         }
 
         [Fact]
-        public void AfterARestartOnlyTheMessagesNotYetTakenAreDeliveredAgain()
+        public async Task AfterARestartOnlyTheMessagesNotYetTakenAreDeliveredAgain()
         {
             var before = new TestSpace().Start();
             var blocked = new Reader { Gate = new ManualResetEventSlim() };
@@ -66,7 +66,7 @@ namespace Pipefish.Tests
             var stopping = Task.Run(before.Stop);
             Thread.Sleep(200);
             blocked.Gate.Set();
-            stopping.Wait();
+            await stopping;
 
             using var after = new TestSpace(folder: before.Folder);
             var reader = new Reader();
